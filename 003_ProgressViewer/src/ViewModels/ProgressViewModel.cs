@@ -359,7 +359,7 @@ namespace ProgressViewer.ViewModels
             try
             {
                 var number = Twilio.Rest.Lookups.V1.PhoneNumberResource.Fetch(
-                    pathPhoneNumber: new Twilio.Types.PhoneNumber(phoneNumber),
+                    pathPhoneNumber: new Twilio.Types.PhoneNumber(phoneNumber).ToString(),
                     countryCode: "US"
                 );
                 cleanedPhoneNumber = number.NationalFormat;
