@@ -10,7 +10,6 @@ using Autodesk.Revit.DB;
 
 using QuaraTro.EventHandlers;
 using QuaraTro.Models;
-using QuaraTro.Properties;
 using Caliburn.Micro;
 
 

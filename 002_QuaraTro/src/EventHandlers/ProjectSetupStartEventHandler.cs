@@ -4,7 +4,6 @@ using System.Timers;
 using QuaraTro.Commands;
 using QuaraTro.Helpers;
 using QuaraTro.Models;
-using QuaraTro.Properties;
 using ServiceStack.OrmLite;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;

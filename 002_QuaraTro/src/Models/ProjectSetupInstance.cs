@@ -796,8 +796,8 @@ namespace QuaraTro.Models
 
             var viewFamilyType = new FilteredElementCollector(TargetDoc)
                 .OfClass(typeof(ViewFamilyType))
-                .Where(x => x.FamilyName.Contains("Ceiling") & x.FamilyName.Contains("Plan"))
                 .Cast<ViewFamilyType>()
+                .Where(x => x.FamilyName.Contains("Ceiling") & x.FamilyName.Contains("Plan"))
                 .First();
 
             try
@@ -817,8 +817,8 @@ namespace QuaraTro.Models
 
             var floorplanViewFamilyType = new FilteredElementCollector(TargetDoc)
                 .OfClass(typeof(ViewFamilyType))
-                .Where(x => x.FamilyName.Contains("Floor") & x.FamilyName.Contains("Plan"))
                 .Cast<ViewFamilyType>()
+                .Where(x => x.FamilyName.Contains("Floor") & x.FamilyName.Contains("Plan"))
                 .First();
 
             try
@@ -837,8 +837,8 @@ namespace QuaraTro.Models
             // The area plan type is duplicated from a type whose family name contains "Floor".
             var viewPlanViewFamilyType = new FilteredElementCollector(TargetDoc)
                 .OfClass(typeof(ViewFamilyType))
-                .Where(x => x.FamilyName.Contains("Floor"))
                 .Cast<ViewFamilyType>()
+                .Where(x => x.FamilyName.Contains("Floor"))
                 .First();
 
             try
@@ -856,8 +856,8 @@ namespace QuaraTro.Models
 
             var structuralPlanView = new FilteredElementCollector(TargetDoc)
                 .OfClass(typeof(ViewFamilyType))
-                .Where(x => x.FamilyName.Contains("Structural Plan"))
                 .Cast<ViewFamilyType>()
+                .Where(x => x.FamilyName.Contains("Structural Plan"))
                 .First();
 
             try
@@ -907,7 +907,7 @@ namespace QuaraTro.Models
         {
             // On Revit 2019 the template is made by duplicating an existing template instead of
             // using CreateViewTemplate.
-            if (AppBar.RevitVersion == RevitVersion.Revit2019)
+            if (AppBar.RevitVersion == RevitVersionEnum.Nineteen)
             {
                 return GetOrCreateBlankViewPlanTemplate2019();
             }

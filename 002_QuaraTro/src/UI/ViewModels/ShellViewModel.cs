@@ -4,7 +4,7 @@ using Caliburn.Micro;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using static QuaraTro.Helpers.AppBar;
+using static QuaraTro.AppBar;
 
 namespace QuaraTro.UI.ViewModels
 {
