@@ -38,7 +38,6 @@ namespace Caliburn.Micro
             AddElementConvention<ProgressBar>(RangeBase.ValueProperty, BindingMode.OneWay);
             AddElementConvention<ToggleButton>(ToggleButton.IsCheckedProperty, BindingMode.TwoWay);
             AddElementConvention<Selector>(ItemsControl.ItemsSourceProperty, BindingMode.OneWay);
-            AddElementConvention<ItemsControl>(ItemsControl.ItemsSourceProperty, BindingMode.OneWay);
             AddElementConvention<ContentControl>(View.ModelProperty, BindingMode.OneWay);
             AddElementConvention<Button>(null, BindingMode.OneWay);
         }
@@ -135,12 +134,6 @@ namespace Caliburn.Micro
             if (bindableProperty == null)
             {
                 return;
-            }
-            // A ContentControl named after a plain value shows that value instead of a view.
-            if (bindableProperty == View.ModelProperty
-                && (property.PropertyType == typeof(string) || property.PropertyType.IsValueType))
-            {
-                bindableProperty = ContentControl.ContentProperty;
             }
             if (BindingOperations.GetBindingBase(element, bindableProperty) != null)
             {

@@ -22,11 +22,9 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector OfCategory(BuiltInCategory category) =>
             Add(e => e.Category?.BuiltInCategory == category);
 
-        public FilteredElementCollector WherePasses(ElementFilter filter) => Add(filter.PassesFilter);
+        public FilteredElementCollector WherePasses(ElementParameterFilter filter) => Add(filter.PassesFilter);
 
         public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();
-        public IList<Element> ToElements() => this.ToList();
-        public Element FirstElement() => this.FirstOrDefault();
 
         public IEnumerator<Element> GetEnumerator() =>
             _document.Elements.Where(e => _filters.All(f => f(e))).GetEnumerator();
@@ -40,34 +38,19 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public abstract class ElementFilter
+    public class ElementParameterFilter
     {
-        public abstract bool PassesFilter(Element element);
-    }
+        private readonly FilterElementIdRule _rule;
 
-    public class ElementParameterFilter : ElementFilter
-    {
-        private readonly FilterRule _rule;
-
-        public ElementParameterFilter(FilterRule rule)
+        public ElementParameterFilter(FilterElementIdRule rule)
         {
             _rule = rule;
         }
 
-        public override bool PassesFilter(Element element) => _rule.Passes(element);
+        internal bool PassesFilter(Element element) => _rule.Passes(element);
     }
 
-    public abstract class FilterRule
-    {
-        internal abstract bool Passes(Element element);
-    }
-
-    public abstract class FilterableValueProvider
-    {
-        internal abstract Parameter GetParameter(Element element);
-    }
-
-    public class ParameterValueProvider : FilterableValueProvider
+    public class ParameterValueProvider
     {
         private readonly ElementId _parameter;
 
@@ -76,34 +59,29 @@ namespace Autodesk.Revit.DB
             _parameter = parameter;
         }
 
-        internal override Parameter GetParameter(Element element) =>
+        internal Parameter GetParameter(Element element) =>
             element.get_Parameter((BuiltInParameter)_parameter.IntegerValue);
     }
 
-    public abstract class FilterNumericRuleEvaluator
+    public class FilterNumericEquals
     {
-        internal abstract bool Evaluate(int comparison);
+        internal bool Evaluate(int comparison) => comparison == 0;
     }
 
-    public class FilterNumericEquals : FilterNumericRuleEvaluator
+    public class FilterElementIdRule
     {
-        internal override bool Evaluate(int comparison) => comparison == 0;
-    }
-
-    public class FilterElementIdRule : FilterRule
-    {
-        private readonly FilterableValueProvider _valueProvider;
-        private readonly FilterNumericRuleEvaluator _evaluator;
+        private readonly ParameterValueProvider _valueProvider;
+        private readonly FilterNumericEquals _evaluator;
         private readonly ElementId _ruleValue;
 
-        public FilterElementIdRule(FilterableValueProvider valueProvider, FilterNumericRuleEvaluator evaluator, ElementId ruleValue)
+        public FilterElementIdRule(ParameterValueProvider valueProvider, FilterNumericEquals evaluator, ElementId ruleValue)
         {
             _valueProvider = valueProvider;
             _evaluator = evaluator;
             _ruleValue = ruleValue;
         }
 
-        internal override bool Passes(Element element)
+        internal bool Passes(Element element)
         {
             var parameter = _valueProvider.GetParameter(element);
             return parameter?.StorageType == StorageType.ElementId &&

@@ -59,28 +59,16 @@ namespace Autodesk.Revit.UI
         string GetName();
     }
 
-    public enum ExternalEventRequest
-    {
-        Accepted,
-        Pending
-    }
-
     public class ExternalEvent
     {
         private ExternalEvent() { }
 
-        public bool IsPending { get; private set; }
-
         public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent();
 
-        // Stand-in: there is no Revit idle loop to run the handler, so Raise only records the
-        // request; a host or a test calls the handler's Execute itself.
-        public ExternalEventRequest Raise()
+        // Stand-in: there is no Revit idle loop to run the handler; a host or a test calls the
+        // handler's Execute itself.
+        public void Raise()
         {
-            if (IsPending)
-                return ExternalEventRequest.Pending;
-            IsPending = true;
-            return ExternalEventRequest.Accepted;
         }
     }
 
@@ -251,19 +239,13 @@ namespace Autodesk.Revit.UI
 
     public class DockablePane
     {
-        private static readonly HashSet<Guid> Shown = new HashSet<Guid>();
-        private readonly DockablePaneId _id;
-
         public DockablePane(DockablePaneId id)
         {
-            _id = id;
         }
 
+        // Stand-in: there is no Revit window whose pane could show.
         public void Show()
         {
-            Shown.Add(_id.Guid);
         }
-
-        public bool IsShown() => Shown.Contains(_id.Guid);
     }
 }
