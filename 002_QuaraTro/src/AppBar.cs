@@ -49,7 +49,7 @@ namespace QuaraTro
     {
       var assemblyLocation = Assembly.GetExecutingAssembly().Location;
       AssemblyPath = Path.GetDirectoryName(assemblyLocation);
-      ProgressViewerPath = Path.Combine(AssemblyPath, "ProgressViewer.exe");
+      ProgressViewerPath = Path.Combine(AssemblyPath, "ProgressViewer", "ProgressViewer.exe");
 
       // No spaces in this folder: the heartbeat path goes to the progress viewer in a
       // space-separated argument line.

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Threading.Tasks;
 using System.Windows;
 
 namespace Caliburn.Micro
@@ -61,14 +60,9 @@ namespace Caliburn.Micro
         {
         }
 
-        protected void DisplayRootViewFor<TViewModel>(IDictionary<string, object> settings = null)
+        protected void DisplayRootViewFor<TViewModel>()
         {
-            _ = DisplayRootViewForAsync<TViewModel>(settings);
-        }
-
-        protected Task DisplayRootViewForAsync<TViewModel>(IDictionary<string, object> settings = null)
-        {
-            return IoC.Get<IWindowManager>().ShowWindowAsync(IoC.GetInstance(typeof(TViewModel), null), null, settings);
+            _ = IoC.Get<IWindowManager>().ShowWindowAsync(IoC.GetInstance(typeof(TViewModel), null));
         }
     }
 }

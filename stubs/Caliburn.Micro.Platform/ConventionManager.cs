@@ -16,8 +16,6 @@ namespace Caliburn.Micro
     /// </summary>
     public class ElementConvention
     {
-        public Type ElementType { get; set; }
-
         /// <summary>
         /// The dependency property the convention binds (null for buttons, which call a method).
         /// </summary>
@@ -46,7 +44,6 @@ namespace Caliburn.Micro
         {
             var convention = new ElementConvention
             {
-                ElementType = typeof(T),
                 GetBindableProperty = element => bindableProperty,
                 Mode = mode
             };
@@ -71,10 +68,9 @@ namespace Caliburn.Micro
 
         /// <summary>
         /// Binds each element named in the view's XAML (its name scope) to the view model member
-        /// of the same name: a button named after a public parameterless method calls it on Click
-        /// (IsEnabled follows a "Can" + name property if there is one); any other element named
-        /// after a property gets its convention's binding, unless that dependency property is
-        /// already bound.
+        /// of the same name: a button named after a public parameterless method calls it on Click;
+        /// any other element named after a property gets its convention's binding, unless that
+        /// dependency property is already bound.
         /// </summary>
         public static void BindNamedElements(object viewModel, FrameworkElement view)
         {
@@ -119,12 +115,6 @@ namespace Caliburn.Micro
                     await task;
                 }
             };
-            var guard = GetProperty(viewModel.GetType(), "Can" + method.Name);
-            if (guard != null && BindingOperations.GetBindingBase(button, UIElement.IsEnabledProperty) == null)
-            {
-                BindingOperations.SetBinding(button, UIElement.IsEnabledProperty,
-                    new Binding(guard.Name) { Mode = BindingMode.OneWay });
-            }
         }
 
         private static void ApplyBinding(FrameworkElement element, PropertyInfo property, Type modelType)

@@ -1,7 +1,6 @@
 // Stand-in for the Revit API (host program): in-memory documents, ids, parameters and transactions.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 
 namespace Autodesk.Revit.DB
@@ -44,7 +43,6 @@ namespace Autodesk.Revit.DB
         }
 
         public string PathName { get; }
-        public string Title => Path.GetFileNameWithoutExtension(PathName);
         public bool IsFamilyDocument { get; }
 
         internal List<Element> Elements => _elements.Values.ToList();
@@ -213,14 +211,11 @@ namespace Autodesk.Revit.DB
     {
         INVALID = -1,
         ELEM_TYPE_PARAM = -1001001,
-        VIEW_NAME,
         VIEW_DESCRIPTION,
         VIEW_SCALE,
         VIEWER_DETAIL_NUMBER,
         VIEWPORT_DETAIL_NUMBER,
-        VIEWPORT_ATTR_DETAIL_NUMBER,
-        SHEET_NUMBER,
-        SHEET_NAME
+        VIEWPORT_ATTR_DETAIL_NUMBER
     }
 
     public enum StorageType
@@ -272,7 +267,7 @@ namespace Autodesk.Revit.DB
         Committed
     }
 
-    public class Transaction : IDisposable
+    public class Transaction
     {
         private readonly Document _document;
         private FailureHandlingOptions _failureHandlingOptions = new FailureHandlingOptions();
@@ -292,13 +287,11 @@ namespace Autodesk.Revit.DB
             return _status = TransactionStatus.Started;
         }
 
-        // The stand-in posts no failures; a preprocessor is still called, and may roll back.
+        // The stand-in posts no failures; a preprocessor is still called.
         public TransactionStatus Commit()
         {
             EnsureStarted();
-            var preprocessor = _failureHandlingOptions.FailuresPreprocessor;
-            if (preprocessor?.PreprocessFailures(new FailuresAccessor()) == FailureProcessingResult.ProceedWithRollBack)
-                return RollBack();
+            _failureHandlingOptions.FailuresPreprocessor?.PreprocessFailures(new FailuresAccessor());
             _document.EndTransaction(_mark, false);
             return _status = TransactionStatus.Committed;
         }
@@ -315,12 +308,6 @@ namespace Autodesk.Revit.DB
         public void SetFailureHandlingOptions(FailureHandlingOptions options)
         {
             _failureHandlingOptions = options;
-        }
-
-        public void Dispose()
-        {
-            if (_status == TransactionStatus.Started)
-                RollBack();
         }
 
         private void EnsureStarted()
@@ -348,8 +335,7 @@ namespace Autodesk.Revit.DB
 
     public enum FailureProcessingResult
     {
-        Continue,
-        ProceedWithRollBack
+        Continue
     }
 
     public enum FailureSeverity

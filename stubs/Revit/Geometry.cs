@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 
 namespace Autodesk.Revit.DB
@@ -46,9 +45,6 @@ namespace Autodesk.Revit.DB
 
         public double AngleTo(XYZ source) =>
             Math.Acos(Math.Max(-1.0, Math.Min(1.0, DotProduct(source) / (GetLength() * source.GetLength()))));
-
-        public override string ToString() =>
-            string.Format(CultureInfo.InvariantCulture, "({0:F9}, {1:F9}, {2:F9})", X, Y, Z);
     }
 
     public class UV

@@ -7,16 +7,6 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.ApplicationServices
 {
-    public class Application
-    {
-        internal Application(string versionNumber)
-        {
-            VersionNumber = versionNumber;
-        }
-
-        public string VersionNumber { get; }
-    }
-
     public class ControlledApplication
     {
         internal ControlledApplication(string versionNumber)
@@ -32,9 +22,7 @@ namespace Autodesk.Revit.UI
 {
     public enum Result
     {
-        Failed = -1,
-        Succeeded = 0,
-        Cancelled = 1
+        Succeeded = 0
     }
 
     public interface IExternalApplication
@@ -74,14 +62,13 @@ namespace Autodesk.Revit.UI
 
     public class UIApplication
     {
-        // Stand-in constructor: the running Revit (version 2023) with this document active, or none (null).
+        // Stand-in constructor: the running Revit with this document active, or none (null).
         public UIApplication(UIDocument activeUIDocument)
         {
             ActiveUIDocument = activeUIDocument;
         }
 
         public UIDocument ActiveUIDocument { get; }
-        public Application Application { get; } = new Application("2023");
     }
 
     public class UIDocument
@@ -103,7 +90,7 @@ namespace Autodesk.Revit.UI
             Application = application;
         }
 
-        public UIApplication Application { get; set; }
+        public UIApplication Application { get; }
     }
 
     public class UIControlledApplication
@@ -145,7 +132,7 @@ namespace Autodesk.Revit.UI
             if (_items.Any(i => i.Name == itemData.Name))
                 throw new Exceptions.ArgumentException($"The panel already has an item named \"{itemData.Name}\".");
             var data = (PushButtonData)itemData;
-            var button = new PushButton(data.Name, data.AssemblyName, data.ClassName)
+            var button = new PushButton(data.Name, data.ClassName)
             {
                 ItemText = data.Text,
                 AvailabilityClassName = data.AvailabilityClassName
@@ -181,11 +168,9 @@ namespace Autodesk.Revit.UI
     {
         public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text)
         {
-            AssemblyName = assemblyName;
             ClassName = className;
         }
 
-        public string AssemblyName { get; set; }
         public string ClassName { get; set; }
         public string AvailabilityClassName { get; set; }
     }
@@ -208,13 +193,11 @@ namespace Autodesk.Revit.UI
 
     public class PushButton : RibbonButton
     {
-        internal PushButton(string name, string assemblyName, string className) : base(name)
+        internal PushButton(string name, string className) : base(name)
         {
-            AssemblyName = assemblyName;
             ClassName = className;
         }
 
-        public string AssemblyName { get; }
         public string ClassName { get; }
         public string AvailabilityClassName { get; set; }
     }
@@ -223,10 +206,7 @@ namespace Autodesk.Revit.UI
     {
         public DockablePaneId(Guid guid)
         {
-            Guid = guid;
         }
-
-        public Guid Guid { get; }
     }
 
     public class DockablePanes

@@ -25,9 +25,7 @@ namespace Autodesk.Revit.DB
 
     public enum ViewDuplicateOption
     {
-        Duplicate,
-        AsDependent,
-        WithDetailing
+        Duplicate
     }
 
     public class ViewFamilyType : ElementType
@@ -163,10 +161,6 @@ namespace Autodesk.Revit.DB
         {
             switch (parameterId)
             {
-                case BuiltInParameter.VIEW_NAME:
-                    return new Parameter(StorageType.String, () => Name, v => Name = (string)v);
-                case BuiltInParameter.VIEW_SCALE:
-                    return new Parameter(StorageType.Integer, () => Scale, v => Scale = (int)v);
                 case BuiltInParameter.VIEW_DESCRIPTION:
                     return Stored("TitleOnSheet", StorageType.String);
                 case BuiltInParameter.VIEWPORT_ATTR_DETAIL_NUMBER:
@@ -277,19 +271,6 @@ namespace Autodesk.Revit.DB
         }
 
         internal IEnumerable<Viewport> Viewports => Document.Elements.OfType<Viewport>().Where(v => v.SheetId == Id);
-
-        internal override Parameter BuiltIn(BuiltInParameter parameterId)
-        {
-            switch (parameterId)
-            {
-                case BuiltInParameter.SHEET_NUMBER:
-                    return new Parameter(StorageType.String, () => SheetNumber, v => SheetNumber = (string)v);
-                case BuiltInParameter.SHEET_NAME:
-                    return base.BuiltIn(BuiltInParameter.VIEW_NAME);
-                default:
-                    return base.BuiltIn(parameterId);
-            }
-        }
     }
 
     public class Viewport : Element

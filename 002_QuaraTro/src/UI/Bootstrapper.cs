@@ -41,11 +41,6 @@ namespace QuaraTro.UI
             Container.BuildUp(instance);
         }
 
-        protected override IEnumerable<System.Reflection.Assembly> SelectAssemblies()
-        {
-            return new[] { typeof(Bootstrapper).Assembly };
-        }
-
         /// <summary>
         /// Shows the ShellView for the shell. The window joins AppBar.UiApp.Windows.
         /// </summary>
