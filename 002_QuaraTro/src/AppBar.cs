@@ -51,8 +51,7 @@ namespace QuaraTro
       AssemblyPath = Path.GetDirectoryName(assemblyLocation);
       ProgressViewerPath = Path.Combine(AssemblyPath, "ProgressViewer", "ProgressViewer.exe");
 
-      // No spaces in this folder: the heartbeat path goes to the progress viewer in a
-      // space-separated argument line.
+      // The heartbeat path goes to the progress viewer as a quoted argument.
       var dataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GaltaTo");
       Directory.CreateDirectory(dataPath);
       DbConn = Path.Combine(dataPath, "GaltaTo.db");

@@ -121,6 +121,14 @@ namespace Autodesk.Revit.DB
             return existing;
         }
 
+        // Closes a document opened for editing, such as EditFamily's; the stand-in has no file to
+        // save, so closing drops the document's elements.
+        public bool Close(bool saveModified)
+        {
+            _elements.Clear();
+            return true;
+        }
+
         internal T Add<T>(T element) where T : Element
         {
             element.Document = this;
@@ -214,8 +222,7 @@ namespace Autodesk.Revit.DB
         VIEW_DESCRIPTION,
         VIEW_SCALE,
         VIEWER_DETAIL_NUMBER,
-        VIEWPORT_DETAIL_NUMBER,
-        VIEWPORT_ATTR_DETAIL_NUMBER
+        VIEWPORT_DETAIL_NUMBER
     }
 
     public enum StorageType
@@ -267,7 +274,7 @@ namespace Autodesk.Revit.DB
         Committed
     }
 
-    public class Transaction
+    public class Transaction : IDisposable
     {
         private readonly Document _document;
         private FailureHandlingOptions _failureHandlingOptions = new FailureHandlingOptions();
@@ -301,6 +308,13 @@ namespace Autodesk.Revit.DB
             EnsureStarted();
             _document.EndTransaction(_mark, true);
             return _status = TransactionStatus.RolledBack;
+        }
+
+        // A transaction still open when it is disposed is rolled back.
+        public void Dispose()
+        {
+            if (_status == TransactionStatus.Started)
+                RollBack();
         }
 
         public FailureHandlingOptions GetFailureHandlingOptions() => _failureHandlingOptions;

@@ -60,6 +60,15 @@ namespace Autodesk.Revit.UI
         }
     }
 
+    // Stand-in: Revit shows a modal dialog; here its title and text go to the console.
+    public class TaskDialog
+    {
+        public static void Show(string title, string mainInstruction)
+        {
+            Console.WriteLine($"{title}: {mainInstruction}");
+        }
+    }
+
     public class UIApplication
     {
         // Stand-in constructor: the running Revit with this document active, or none (null).

@@ -163,8 +163,6 @@ namespace Autodesk.Revit.DB
             {
                 case BuiltInParameter.VIEW_DESCRIPTION:
                     return Stored("TitleOnSheet", StorageType.String);
-                case BuiltInParameter.VIEWPORT_ATTR_DETAIL_NUMBER:
-                    return Stored("AttrDetailNumber", StorageType.String);
                 case BuiltInParameter.VIEWER_DETAIL_NUMBER:
                 case BuiltInParameter.VIEWPORT_DETAIL_NUMBER:
                     // The detail number of the viewport showing the view; read-only ("") while unplaced.

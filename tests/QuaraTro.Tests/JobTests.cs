@@ -67,7 +67,8 @@ namespace QuaraTro.Tests
         [Fact]
         public void ProjectSetupMakesASheetPerTradeWithTheTradesPlans()
         {
-            var doc = Project("/tmp/quaratro-tests/Office.rvt", out _);
+            var doc = Project("/tmp/quaratro-tests/Office.rvt", out var sheet);
+            PlacedViews(sheet).Single().get_Parameter(BuiltInParameter.VIEW_DESCRIPTION).Set("Architectural First Floor");
             var link = Link(doc, new Document("/tmp/quaratro-tests/Site.rvt"));
             StoreSetup(doc, doc.PathName, RevitHelpers.GetSelectableViewSheets(doc),
                 new TradeSetting { Name = "Mechanical", Abbreviation = "M", FloorPlan = true, ReflectedCeilingPlan = true },
@@ -77,8 +78,12 @@ namespace QuaraTro.Tests
 
             var mechanical = Sheet(doc, "M101");
             Assert.Equal("Mechanical Plans", mechanical.Name);
-            Assert.Equal(new[] { (ViewType.FloorPlan, "Mechanical Level 1"), (ViewType.CeilingPlan, "Mechanical Level 1") },
-                PlacedViews(mechanical).Select(v => (v.ViewType, v.Name)));
+            Assert.Equal(new[]
+                {
+                    (ViewType.FloorPlan, "Mechanical Level 1", "Mechanical First Floor"),
+                    (ViewType.CeilingPlan, "Mechanical Level 1", "Mechanical First Floor")
+                },
+                PlacedViews(mechanical).Select(v => (v.ViewType, v.Name, v.get_Parameter(BuiltInParameter.VIEW_DESCRIPTION).AsString())));
             var power = Sheet(doc, "EP101");
             Assert.Equal("Power Plans", power.Name);
             Assert.Equal(new[] { (ViewType.FloorPlan, "Power Level 1") }, PlacedViews(power).Select(v => (v.ViewType, v.Name)));
@@ -93,11 +98,13 @@ namespace QuaraTro.Tests
         {
             var source = new Document("/tmp/quaratro-tests/Architect.rvt");
             AddSheet(source, Level.Create(source, 0), "A201", "Ground Floor", "Ground");
-            AddSheet(source, Level.Create(source, 12), "A202", "First Floor", "First");
+            AddSheet(source, Level.Create(source, 12), "A202", "First Floor", "Level 2");
             var target = new Document("/tmp/quaratro-tests/Engineer.rvt");
             Level.Create(target, 0);
             var taken = ViewSheet.Create(target, new FamilySymbol(target, "Engineer Sheet", "E1", BuiltInCategory.OST_TitleBlocks).Id);
             taken.SheetNumber = "A201";
+            // The target's own title block family has a type of the same name as the source's.
+            new FamilySymbol(target, "Engineer Sheet", "A1", BuiltInCategory.OST_TitleBlocks);
             var link = Link(target, source);
             StoreCopy(target, source, RevitHelpers.GetSelectableViewSheets(source));
 
@@ -108,7 +115,9 @@ namespace QuaraTro.Tests
             Assert.Equal(new[] { ("Ground", "Level 1") }, PlacedViews(ground).Select(v => (v.Name, ((ViewPlan)v).GenLevel.Name)));
             var first = Sheet(target, "A202");
             Assert.Equal("First Floor", first.Name);
-            Assert.Equal(new[] { ("First", "Level 2") }, PlacedViews(first).Select(v => (v.Name, ((ViewPlan)v).GenLevel.Name)));
+            Assert.Equal(new[] { ("Level 2", "Level 2") }, PlacedViews(first).Select(v => (v.Name, ((ViewPlan)v).GenLevel.Name)));
+            Assert.All(new[] { ground, first }, s => Assert.Equal("Titleblock A1", new FilteredElementCollector(target).OfClass(typeof(FamilyInstance))
+                .Cast<FamilyInstance>().Single(i => i.OwnerViewId == s.Id).Symbol.Family.Name));
             Assert.Equal(new[] { ("Level 1", 0.0), ("Level 2", 12.0) },
                 new FilteredElementCollector(target).OfClass(typeof(Level)).Cast<Level>().Select(l => (l.Name, l.Elevation)));
             Assert.True(RevitLinkType.IsLoaded(target, link.Id));

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -6,6 +8,7 @@ using LiteDB;
 using QuaraTro.Commands;
 using QuaraTro.EventHandlers;
 using QuaraTro.Models;
+using ServiceStack.OrmLite;
 using Xunit;
 
 namespace QuaraTro.Tests
@@ -54,16 +57,35 @@ namespace QuaraTro.Tests
         }
 
         [Fact]
-        public void ProjectSetupStopsOnASheetTheSourceLacksAndLeavesTheLinksLoaded()
+        public void SetupAndCopyStopOnASheetTheSourceLacksSayWhyAndLeaveTheLinksLoaded()
         {
             var doc = Project("/tmp/quaratro-tests/Office.rvt", out _);
-            var link = Link(doc, new Document("/tmp/quaratro-tests/Site.rvt"));
-            StoreSetup(doc, doc.PathName, new[] { new SelectableViewSheet { Name = "Gone", SheetNumber = "A999", ElementId = 1 } },
-                new TradeSetting { Name = "Mechanical", Abbreviation = "M", FloorPlan = true });
+            var site = new Document("/tmp/quaratro-tests/Site.rvt");
+            var link = Link(doc, site);
+            var gone = new[] { new SelectableViewSheet { Name = "Gone", SheetNumber = "A999", ElementId = 1 } };
+            // The stand-in's task dialog writes to the console.
+            var shown = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(shown);
+            try
+            {
+                StoreSetup(doc, doc.PathName, gone, new TradeSetting { Name = "Mechanical", Abbreviation = "M", FloorPlan = true });
+                new ProjectSetupStartEventHandler().Execute(new UIApplication(new UIDocument(doc)));
+                StoreCopy(doc, site, gone);
+                new CopyFromLinkedModelEventHandler().Execute(new UIApplication(new UIDocument(doc)));
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
 
-            new ProjectSetupStartEventHandler().Execute(new UIApplication(new UIDocument(doc)));
+            Assert.Equal(new[] { "Run Project Setup: Sequence contains no matching element", "Copy From Linked Model: Sequence contains no matching element" },
+                shown.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
+            using (var db = AppBar.HeartbeatDbFactory.Open())
+            {
+                Assert.Equal(new[] { false, false }, db.Select<Heartbeat>().Select(h => h.Completed));
+            }
 
-            Assert.False(OnlyHeartbeat().Completed);
             Assert.True(RevitLinkType.IsLoaded(doc, link.Id));
             Assert.Single(Sheets(doc));
         }
@@ -138,7 +160,9 @@ namespace QuaraTro.Tests
                     new TradeSetting
                         { FloorPlanViewTemplate = "Mech Floor", ReflectedCeilingPlanViewTemplate = "Mech Ceiling", StructuralPlanViewTemplate = "Steel" },
                     new TradeSetting { FloorPlanViewTemplate = "Power Floor", ReflectedCeilingPlanViewTemplate = "Power Ceiling" },
-                    new TradeSetting { FloorPlanViewTemplate = "", ReflectedCeilingPlanViewTemplate = null }
+                    new TradeSetting { FloorPlanViewTemplate = "", ReflectedCeilingPlanViewTemplate = null },
+                    // No template chosen.
+                    new TradeSetting()
                 }
             };
 

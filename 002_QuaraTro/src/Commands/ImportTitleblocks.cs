@@ -44,6 +44,7 @@ namespace QuaraTro.Commands
                     // edited. The catch skips those families and continues with the rest.
                     Document famDoc = sourceDoc.EditFamily(family);
                     Family copiedFamily = famDoc.LoadFamily(targetDoc, new FamilyLoadOptions());
+                    famDoc.Close(false);
                 }
                 catch (InvalidOperationException e)
                 {

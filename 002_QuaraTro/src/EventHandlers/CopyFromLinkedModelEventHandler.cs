@@ -112,11 +112,13 @@ namespace QuaraTro.EventHandlers
             }
             catch (Exception e)
             {
-                // Cancellation and every other failure end here, and the exception is not
-                // rethrown. Reloading covers the case where UnloadSourceModels had already run.
+                // Cancellation and every other failure end here, after leaving RunSetup rolled back
+                // any transaction it left open, and the exception is shown, not rethrown.
+                // Reloading covers the case where UnloadSourceModels had already run.
                 _heartbeat.Stop();
 
                 ProjectSetupInstance.ReloadSourceModels();
+                TaskDialog.Show(GetName(), e.Message);
             }
         }
 
@@ -139,12 +141,12 @@ namespace QuaraTro.EventHandlers
             ProjectSetupInstance.Save();
             ProjectSetupInstance.CopyTitleBlocks();
 
-            Transaction trx1 = new Transaction(app.ActiveUIDocument.Document);
+            using Transaction trx1 = new Transaction(app.ActiveUIDocument.Document);
             trx1.Start("Create duplicate view templates");
             ProjectSetupInstance.GetOrCreateBlankViewPlanTemplate();
             trx1.Commit();
 
-            Transaction trx2 = new Transaction(app.ActiveUIDocument.Document);
+            using Transaction trx2 = new Transaction(app.ActiveUIDocument.Document);
             trx2.Start("Create family view types");
 
             ProjectSetupInstance.CreateViewFamilyTypes();
@@ -153,7 +155,7 @@ namespace QuaraTro.EventHandlers
 
             CheckCancel();
 
-            Transaction trxL =
+            using Transaction trxL =
                 new Transaction(app.ActiveUIDocument.Document);
             trxL.Start("Duplicate Levels");
             FailureHandlingOptions failOpt = trxL.GetFailureHandlingOptions();
@@ -178,7 +180,7 @@ namespace QuaraTro.EventHandlers
 
             trxL.Commit();
 
-            var trxT = new Transaction(app.ActiveUIDocument.Document);
+            using var trxT = new Transaction(app.ActiveUIDocument.Document);
             trxT.Start("Load Source Data");
 
             ProjectSetupInstance.UpdateProgress("Loading sheets & data...", 10);
@@ -201,7 +203,7 @@ namespace QuaraTro.EventHandlers
             // reloads, so both exit paths end with them loaded.
             ProjectSetupInstance.UnloadSourceModels();
 
-            Transaction trxS =
+            using Transaction trxS =
                 new Transaction(app.ActiveUIDocument.Document);
             trxS.Start("Creating New Sheets");
 
@@ -212,7 +214,7 @@ namespace QuaraTro.EventHandlers
 
             trxS.Commit();
 
-            Transaction trxV =
+            using Transaction trxV =
                 new Transaction(app.ActiveUIDocument.Document);
             trxV.Start("Create Vew Views");
 
@@ -228,7 +230,7 @@ namespace QuaraTro.EventHandlers
 
             ProjectSetupInstance.ReloadSourceModels();
 
-            Transaction trxShowTitle =
+            using Transaction trxShowTitle =
                 new Transaction(app.ActiveUIDocument.Document);
             trxShowTitle.Start("Reset Show Title Properties");
             ProjectSetupInstance.ResetShowTitleProperties();

@@ -41,6 +41,12 @@ namespace QuaraTro.EventHandlers
             foreach (var r in RefactorList)
             {
                 ElementId itemId = new ElementId(r.ElementId);
+                // A sheet or view deleted since the preview is skipped.
+                if (doc.GetElement(itemId) == null)
+                {
+                    continue;
+                }
+
                 Transaction trxs = new Transaction(doc);
                 trxs.Start("Refactoring Names");
 

@@ -110,11 +110,13 @@ namespace QuaraTro.EventHandlers
             }
             catch (Exception e)
             {
-                // The exception is swallowed. Reloading restores source models that may have been
-                // unloaded before the failure or cancel.
+                // Leaving RunSetup rolled back any transaction it left open. Reloading restores
+                // source models that may have been unloaded before the failure or cancel, then the
+                // user is told why the setup stopped.
                 _heartbeat.Stop();
 
                 ProjectSetupInstance.ReloadSourceModels();
+                TaskDialog.Show(GetName(), e.Message);
             }
 
         }
@@ -133,12 +135,12 @@ namespace QuaraTro.EventHandlers
             ProjectSetupInstance.Save();
             ProjectSetupInstance.CopyTitleBlocks();
 
-            Transaction trx1 = new Transaction(app.ActiveUIDocument.Document);
+            using Transaction trx1 = new Transaction(app.ActiveUIDocument.Document);
             trx1.Start("Create duplicate view templates");
             ProjectSetupInstance.GetOrCreateBlankViewPlanTemplate();
             trx1.Commit();
 
-            Transaction trx2 = new Transaction(app.ActiveUIDocument.Document);
+            using Transaction trx2 = new Transaction(app.ActiveUIDocument.Document);
             trx2.Start("Create family view types");
 
             ProjectSetupInstance.CreateViewFamilyTypes();
@@ -147,7 +149,7 @@ namespace QuaraTro.EventHandlers
 
             CheckCancel();
 
-            Transaction trxL =
+            using Transaction trxL =
                 new Transaction(app.ActiveUIDocument.Document);
             trxL.Start("Duplicate Levels");
             FailureHandlingOptions failOpt = trxL.GetFailureHandlingOptions();
@@ -171,7 +173,7 @@ namespace QuaraTro.EventHandlers
 
             trxL.Commit();
 
-            var trxT = new Transaction(app.ActiveUIDocument.Document);
+            using var trxT = new Transaction(app.ActiveUIDocument.Document);
             trxT.Start("Load Source Data");
 
             ProjectSetupInstance.UpdateProgress("Loading sheets & data...", 10);
@@ -193,7 +195,7 @@ namespace QuaraTro.EventHandlers
             // Unloaded until the reload below. The catch reloads too.
             ProjectSetupInstance.UnloadSourceModels();
 
-            Transaction trxS =
+            using Transaction trxS =
                 new Transaction(app.ActiveUIDocument.Document);
             trxS.Start("Creating New Sheets");
 
@@ -204,7 +206,7 @@ namespace QuaraTro.EventHandlers
 
             trxS.Commit();
 
-            Transaction trxV =
+            using Transaction trxV =
                 new Transaction(app.ActiveUIDocument.Document);
             trxV.Start("Create Vew Views");
 
@@ -220,7 +222,7 @@ namespace QuaraTro.EventHandlers
 
             ProjectSetupInstance.ReloadSourceModels();
 
-            Transaction trxShowTitle =
+            using Transaction trxShowTitle =
                 new Transaction(app.ActiveUIDocument.Document);
             trxShowTitle.Start("Reset Show Title Properties");
             ProjectSetupInstance.ResetShowTitleProperties();

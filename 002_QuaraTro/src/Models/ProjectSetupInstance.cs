@@ -128,7 +128,7 @@ namespace QuaraTro.Models
                 var elementId = new ElementId(link);
                 if (RevitLinkType.IsLoaded(TargetDoc, elementId))
                 {
-                    return;
+                    continue;
                 }
 
                 var linkType = TargetDoc.GetElement(elementId) as RevitLinkType;
@@ -803,7 +803,8 @@ namespace QuaraTro.Models
             try
             {
                 // Duplicate throws ArgumentException when the name is already taken. The catch
-                // then falls back to the type that was being duplicated.
+                // then keeps the type of that name found above, or else falls back to the type
+                // that was being duplicated.
                 if (viewFamilyType.Duplicate("GaltaTo Ceiling Plan") is ViewFamilyType duplicatedViewFamilyType)
                 {
                     duplicatedViewFamilyType.DefaultTemplateId = template.Id;
@@ -812,7 +813,8 @@ namespace QuaraTro.Models
             }
             catch (Autodesk.Revit.Exceptions.ArgumentException)
             {
-                ReflectedCeilingPlanViewFamilyTypeId = viewFamilyType.Id.IntegerValue;
+                if (ReflectedCeilingPlanViewFamilyTypeId == 0)
+                    ReflectedCeilingPlanViewFamilyTypeId = viewFamilyType.Id.IntegerValue;
             }
 
             var floorplanViewFamilyType = new FilteredElementCollector(TargetDoc)
@@ -831,7 +833,8 @@ namespace QuaraTro.Models
             }
             catch (Autodesk.Revit.Exceptions.ArgumentException)
             {
-                FloorPlanViewFamilyTypeId = floorplanViewFamilyType.Id.IntegerValue;
+                if (FloorPlanViewFamilyTypeId == 0)
+                    FloorPlanViewFamilyTypeId = floorplanViewFamilyType.Id.IntegerValue;
             }
 
             // The area plan type is duplicated from a type whose family name contains "Floor".
@@ -851,7 +854,8 @@ namespace QuaraTro.Models
             }
             catch (Autodesk.Revit.Exceptions.ArgumentException)
             {
-                AreaPlanViewFamilyTypeId = viewPlanViewFamilyType.Id.IntegerValue;
+                if (AreaPlanViewFamilyTypeId == 0)
+                    AreaPlanViewFamilyTypeId = viewPlanViewFamilyType.Id.IntegerValue;
             }
 
             var structuralPlanView = new FilteredElementCollector(TargetDoc)
@@ -873,7 +877,8 @@ namespace QuaraTro.Models
             }
             catch (Autodesk.Revit.Exceptions.ArgumentException)
             {
-                StructuralPlanViewFamilyTypeId = structuralPlanView.Id.IntegerValue;
+                if (StructuralPlanViewFamilyTypeId == 0)
+                    StructuralPlanViewFamilyTypeId = structuralPlanView.Id.IntegerValue;
             }
         }
 

@@ -70,10 +70,12 @@ namespace QuaraTro.Models
 
 			var viewSheetCollector = new FilteredElementCollector(targetDoc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>();
 			var viewSheetInDoc = viewSheetCollector.FirstOrDefault(vs => vs.SheetNumber == newSheetNumber);
-			// A number that is already in use gets a "Z" prefix, e.g. "M101" becomes "ZM101".
-			if (viewSheetInDoc != null)
+			// A number that is already in use gets a "Z" prefix, e.g. "M101" becomes "ZM101", and
+			// another while it is still in use.
+			while (viewSheetInDoc != null)
 			{
 				newSheetNumber = "Z" + newSheetNumber;
+				viewSheetInDoc = viewSheetCollector.FirstOrDefault(vs => vs.SheetNumber == newSheetNumber);
 			}
 
 			var viewSheet = ViewSheet.Create(targetDoc, titleBlockId);
@@ -99,9 +101,10 @@ namespace QuaraTro.Models
 
 			var viewSheetCollector = new FilteredElementCollector(targetDoc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>();
 			var viewSheetInDoc = viewSheetCollector.FirstOrDefault(vs => vs.SheetNumber == newSheetNumber);
-			if (viewSheetInDoc != null)
+			while (viewSheetInDoc != null)
 			{
 				newSheetNumber = "Z" + newSheetNumber;
+				viewSheetInDoc = viewSheetCollector.FirstOrDefault(vs => vs.SheetNumber == newSheetNumber);
 			}
 
 			var viewSheet = ViewSheet.Create(targetDoc, titleBlockId);

@@ -110,15 +110,13 @@ namespace QuaraTro.Models
                 newViewPlanName = RevitHelpers.RenameSheetOrView(sourceViewPlan.Name, projectSetupSheet.TradeName);
             }
 
-            // Check for existing view plan with the same name in the document
-            ViewPlan existingViewPlan = new FilteredElementCollector(doc)
+            // Check for another view plan of the same type with the same name in the document
+            while (new FilteredElementCollector(doc)
                 .OfClass(typeof(ViewPlan))
                 .Cast<ViewPlan>()
-                .FirstOrDefault(vs => vs.Name == newViewPlanName && vs.ViewType.ToString() == planType.ViewFamily.ToString());
-
-            if (existingViewPlan != null)
+                .Any(vs => vs.Name == newViewPlanName && vs.ViewType == newViewPlan.ViewType && vs.Id != newViewPlan.Id))
             {
-                // The prefix is added once and the new name is not checked again.
+                // The prefix is added again while the new name is still taken.
                 newViewPlanName = "Z - " + newViewPlanName;
             }
 
@@ -185,8 +183,8 @@ namespace QuaraTro.Models
                     BoundingBoxXYZ cropBox = new BoundingBoxXYZ();
                     cropBox.Max = sourceViewPlan.UnboundCropBoxMax();
                     cropBox.Min = sourceViewPlan.UnboundCropBoxMin();
+                    cropBox.Enabled = sourceViewPlan.CropBoxEnabled;
                     newViewPlan.CropBox = cropBox;
-                    newViewPlan.CropBox.Enabled = sourceViewPlan.CropBoxEnabled;
                     newViewPlan.CropBoxActive = true;
                 }
 
@@ -196,7 +194,7 @@ namespace QuaraTro.Models
                 XYZ nudge = GetViewportNudge(newViewport, newViewPlan, sourceViewPlan, sourceViewPlan.SheetShift);
 
                 // Set the new box center for the viewport
-                XYZ newBoxCenter = newViewport.GetBoxCenter() - nudge * (1 / newViewPlan.Scale);
+                XYZ newBoxCenter = newViewport.GetBoxCenter() - nudge * (1.0 / newViewPlan.Scale);
                 newViewport.SetBoxCenter(newBoxCenter);
             }
             else
@@ -256,8 +254,8 @@ namespace QuaraTro.Models
                         BoundingBoxXYZ cropBox = new BoundingBoxXYZ();
                         cropBox.Max = sourceViewPlan.UnboundCropBoxMax();
                         cropBox.Min = sourceViewPlan.UnboundCropBoxMin();
+                        cropBox.Enabled = sourceViewPlan.CropBoxEnabled;
                         newViewPlan.CropBox = cropBox;
-                        newViewPlan.CropBox.Enabled = sourceViewPlan.CropBoxEnabled;
                         newViewPlan.CropBoxActive = true;
                     }
                     newViewPlan.CropBoxVisible = sourceViewPlan.CropBoxVisible;

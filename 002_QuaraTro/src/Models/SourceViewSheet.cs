@@ -58,7 +58,7 @@ namespace QuaraTro.Models
                     DetailNumber = viewPlan.get_Parameter(BuiltInParameter.VIEWER_DETAIL_NUMBER).AsString(),
                     CropBoxEnabled = viewPlan.CropBox.Enabled,
                     CropBoxVisible = viewPlan.CropBoxVisible,
-                    TitleOnSheet = viewPlan.get_Parameter(BuiltInParameter.VIEWPORT_ATTR_DETAIL_NUMBER).AsString(),
+                    TitleOnSheet = viewPlan.get_Parameter(BuiltInParameter.VIEW_DESCRIPTION).AsString(),
                     RightDirection = viewPlan.RightDirection,
                     OutlineMax = viewPlan.Outline.Max,
                     OutlineMin = viewPlan.Outline.Min,
@@ -166,6 +166,7 @@ namespace QuaraTro.Models
                 {
                     Document famDoc = sourceDoc.EditFamily(family);
                     Family loadedFam = famDoc.LoadFamily(targetDoc, new Helpers.FamilyLoadOptions());
+                    famDoc.Close(false);
                 }
             }
             catch (InvalidOperationException)
@@ -176,9 +177,9 @@ namespace QuaraTro.Models
             }
             finally
             {
-                // Matches by type name only and takes the first match; it throws when the target
-                // has no title block type of that name.
-                ElementId loadedFamSymbolId = (from FamilySymbol f in new FilteredElementCollector(targetDoc).OfClass(typeof(FamilySymbol)).OfCategory(BuiltInCategory.OST_TitleBlocks) where f.Name == titleblockSymbol.Name select f).First().Id;
+                // Matches by family and type name; it throws when the target has no such title
+                // block type.
+                ElementId loadedFamSymbolId = (from FamilySymbol f in new FilteredElementCollector(targetDoc).OfClass(typeof(FamilySymbol)).OfCategory(BuiltInCategory.OST_TitleBlocks) where f.Name == titleblockSymbol.Name && f.Family.Name == titleblockSymbol.Family.Name select f).First().Id;
                 SourceTitleblockFamilySymbolId = titleblockSymbol.Id.IntegerValue;
                 TargetTitleblockFamilySymbolId = loadedFamSymbolId.IntegerValue;
                 TranslationCompensation = title_block_pivot;

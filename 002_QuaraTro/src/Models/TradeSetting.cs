@@ -187,9 +187,8 @@ namespace QuaraTro.Models
         }
 
         /// <summary>
-        /// Text defaults to empty rather than null, and template names default to "&lt;None&gt;".
-        /// MatchPercent counts any non-empty name, so "&lt;None&gt;" counts as missing unless a
-        /// plan template has that exact name.
+        /// Text defaults to empty rather than null, and template names default to "&lt;None&gt;",
+        /// which MatchPercent leaves out as no template chosen.
         /// </summary>
         public TradeSetting()
         {

@@ -26,8 +26,9 @@ namespace QuaraTro.Models
 
         /// <summary>
         /// Returns the percentage of reflected ceiling and floor plan template names, across all
-        /// trades, that match a view plan template in doc. Structural templates and null or empty
-        /// names are not counted. For example, 3 found and 1 missing gives 75.
+        /// trades, that match a view plan template in doc. Structural templates, null or empty
+        /// names and the "&lt;None&gt;" placeholder are not counted. For example, 3 found and 1
+        /// missing gives 75.
         /// </summary>
         public double MatchPercent(Document doc)
         {
@@ -37,7 +38,7 @@ namespace QuaraTro.Models
                 .Where(v => v.IsTemplate).ToList();
             foreach (var tradeSetting in TradeSettings)
             {
-                if (!tradeSetting.ReflectedCeilingPlanViewTemplate.IsNullOrEmpty())
+                if (!tradeSetting.ReflectedCeilingPlanViewTemplate.IsNullOrEmpty() && tradeSetting.ReflectedCeilingPlanViewTemplate != "<None>")
                 {
                     // Names are compared exactly and case-sensitively.
                     if (viewTemplates.Select(v => v.Name)
@@ -51,7 +52,7 @@ namespace QuaraTro.Models
                     }
                 }
 
-                if (!tradeSetting.FloorPlanViewTemplate.IsNullOrEmpty())
+                if (!tradeSetting.FloorPlanViewTemplate.IsNullOrEmpty() && tradeSetting.FloorPlanViewTemplate != "<None>")
                 {
                     if (viewTemplates.Select(v => v.Name).Contains(tradeSetting.FloorPlanViewTemplate))
                     {

@@ -182,11 +182,18 @@ namespace ProgressViewer.ViewModels
             // "%m" is the minutes component alone and "ss" is two-digit seconds, so 3 min 7 s
             // gives "3m 07s".
             string messageBody = "Northwind Notification\nProject Setup Complete.\n" + projectName + "\nSetup Time: " + SetupStopwatch.Elapsed.ToString("%m") + "m " + SetupStopwatch.Elapsed.ToString("ss") + "s\n \n \nReply STOP to opt-out.";
-            // An API error from this call propagates out to SetupComplete and the tick handler.
-            var message = MessageResource.Create(
-                from: from,
-                to: new Twilio.Types.PhoneNumber(CleanedPhoneNumber),
-                body: messageBody);
+            // A rejected request or an unreachable service sends nothing and shows no notice.
+            try
+            {
+                var message = MessageResource.Create(
+                    from: from,
+                    to: new Twilio.Types.PhoneNumber(CleanedPhoneNumber),
+                    body: messageBody);
+            }
+            catch (Twilio.Exceptions.TwilioException)
+            {
+                return;
+            }
 
             NotificationSent = true;
             NotificationSentVisibility = Visibility.Visible;
@@ -354,8 +361,7 @@ namespace ProgressViewer.ViewModels
             TwilioClient.Init(TwilioAccountSID, TwilioAuthToken);
             bool numberIsValid;
             string cleanedPhoneNumber;
-            // Only ApiException counts as an invalid number. Other exceptions propagate to the
-            // caller.
+            // A rejected number or an unreachable service counts as an invalid number.
             try
             {
                 var number = Twilio.Rest.Lookups.V1.PhoneNumberResource.Fetch(
@@ -373,7 +379,7 @@ namespace ProgressViewer.ViewModels
                     numberIsValid = true;
                 }
             }
-            catch(Twilio.Exceptions.ApiException)
+            catch(Twilio.Exceptions.TwilioException)
             {
                 // Invalid phone number
                 numberIsValid = false;

@@ -151,10 +151,9 @@ namespace QuaraTro.UI.ViewModels
                 // that comes first in database order wins.
                 var bestMatch = tradeSettingSets.OrderByDescending(tss => tss.MatchPercent(ProjectSetup.Doc)).First();
 
-                // The selection is taken from TradeSettingSets so it is an item of the list the
-                // view binds to. If several sets share a name, the first one alphabetically is
-                // taken.
-                SelectedTradeSettingSet = TradeSettingSets.First(tss => tss.Name == bestMatch.Name);
+                // The selection is taken from TradeSettingSets by id so it is an item of the list
+                // the view binds to.
+                SelectedTradeSettingSet = TradeSettingSets.First(tss => tss.TradeSettingSetId == bestMatch.TradeSettingSetId);
             }
 
             Trades = new BindableCollection<TradeSetting>(SelectedTradeSettingSet.TradeSettings.OrderBy(ts => ts.Abbreviation));

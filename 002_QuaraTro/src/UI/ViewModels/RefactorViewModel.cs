@@ -212,9 +212,10 @@ namespace QuaraTro.UI.ViewModels
                 {
                     //Create the preview item
                     var displayReplaceWith = ReplaceWith ?? "";
-                    // Escape makes FindString match literally. Example: value "A.1-A.10", find
-                    // "A.1", replace "B" gives "B-B0". A null ReplaceWith deletes the match.
-                    var newPreview = Regex.Replace(selectedResult.Value, Regex.Escape(FindString), displayReplaceWith, _regexOptions);
+                    // Escape makes FindString match literally, and the evaluator inserts
+                    // ReplaceWith as typed, "$" included. Example: value "A.1-A.10", find "A.1",
+                    // replace "B" gives "B-B0". A null ReplaceWith deletes the match.
+                    var newPreview = Regex.Replace(selectedResult.Value, Regex.Escape(FindString), m => displayReplaceWith, _regexOptions);
                     previewResults.Add(new RevitSearchResult { ElementId = selectedResult.ElementId, Type = selectedResult.Type, Value = newPreview });
                 
                     //Create a refactor event so the item can be stored for undo

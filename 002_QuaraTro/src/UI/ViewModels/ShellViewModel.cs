@@ -137,13 +137,14 @@ namespace QuaraTro.UI.ViewModels
             if (message.StartsWith("Run"))
             {
                 // Raise the Revit event first. Then start the progress viewer with the trade name
-                // and heartbeat database path as space-separated arguments, and close the shell.
+                // and heartbeat database path as quoted arguments, and close the shell.
                 ProjectSetup.ExternalEvent.Raise();
                 var tradeName = message.Split('.')[1];
                 var progressViewerProcess = new System.Diagnostics.Process();
                 progressViewerProcess.StartInfo.FileName = AppBar.ProgressViewerPath;
-                progressViewerProcess.StartInfo.Arguments = tradeName + " " + AppBar.HeartbeatDbPath;
+                progressViewerProcess.StartInfo.Arguments = $"\"{tradeName}\" \"{AppBar.HeartbeatDbPath}\"";
                 progressViewerProcess.Start();
+                progressViewerProcess.Dispose();
                 TryCloseAsync(null);
             }
 
@@ -154,8 +155,9 @@ namespace QuaraTro.UI.ViewModels
                 var tradeName = message.Split('.')[1];
                 var progressViewerProcess = new System.Diagnostics.Process();
                 progressViewerProcess.StartInfo.FileName = AppBar.ProgressViewerPath;
-                progressViewerProcess.StartInfo.Arguments = tradeName + " " + AppBar.HeartbeatDbPath;
+                progressViewerProcess.StartInfo.Arguments = $"\"{tradeName}\" \"{AppBar.HeartbeatDbPath}\"";
                 progressViewerProcess.Start();
+                progressViewerProcess.Dispose();
                 TryCloseAsync(null);
             }
 

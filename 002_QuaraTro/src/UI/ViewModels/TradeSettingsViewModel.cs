@@ -250,10 +250,9 @@ namespace QuaraTro.UI.ViewModels
                 // sort, so on a tie the set that comes first by name (from the sort above) wins.
                 var bestMatch = settings.OrderByDescending(tss => tss.MatchPercent(ProjectSetup.Doc)).First();
 
-                // The set is taken from TradeSettingSets rather than using bestMatch, so the
-                // selection is the same instance the bound list holds. If two sets share a name,
-                // the first one in name order is chosen.
-                SelectedTradeSettingSet = TradeSettingSets.First(tss => tss.Name == bestMatch.Name);
+                // The set is taken from TradeSettingSets by id rather than using bestMatch, so the
+                // selection is the same instance the bound list holds.
+                SelectedTradeSettingSet = TradeSettingSets.First(tss => tss.TradeSettingSetId == bestMatch.TradeSettingSetId);
 
                 CurrentTemplateName = SelectedTradeSettingSet.Name;
 
@@ -291,8 +290,13 @@ namespace QuaraTro.UI.ViewModels
             CurrentTemplateName = SelectedTradeSettingSet.Name;
             NotifyOfPropertyChange(() => CurrentTemplateName);
 
-            // The collection handler moves from the old collection to the new one. It is attached
-            // only after AddRange, and the rows are subscribed in the loop.
+            // The handlers move from the old collection and rows to the new ones. The collection
+            // handler is attached only after AddRange, and the rows are subscribed in the loop.
+            foreach (var trade in TradeSettings)
+            {
+                trade.PropertyChanged -= tradeSetting_PropertyChanged;
+            }
+
             TradeSettings.CollectionChanged -= trades_CollectionChanged;
             TradeSettings = new BindableCollection<TradeSetting>();
             TradeSettings.AddRange(SelectedTradeSettingSet.TradeSettings.OrderBy(ts => ts.Abbreviation));
@@ -520,6 +524,7 @@ namespace QuaraTro.UI.ViewModels
                     trade.PropertyChanged += tradeSetting_PropertyChanged;
                 }
 
+                TradeSettings.CollectionChanged += trades_CollectionChanged;
                 NotifyOfPropertyChange(() => TradeSettingSets);
 
                 SelectedTradeSettingSet = TradeSettingSets.First(tss => tss.TradeSettingSetId == selectedId);
@@ -574,6 +579,7 @@ namespace QuaraTro.UI.ViewModels
 
             TradeSettings = new BindableCollection<TradeSetting>();
             TradeSettings.AddRange(newTradeSettingSet.TradeSettings.OrderBy(ts => ts.Abbreviation));
+            TradeSettings.CollectionChanged += trades_CollectionChanged;
             foreach (var trade in TradeSettings)
             {
                 trade.PropertyChanged += tradeSetting_PropertyChanged;
@@ -626,6 +632,7 @@ namespace QuaraTro.UI.ViewModels
 
             TradeSettings = new BindableCollection<TradeSetting>();
             TradeSettings.AddRange(duplicatedTemplate.TradeSettings.OrderBy(ts => ts.Abbreviation));
+            TradeSettings.CollectionChanged += trades_CollectionChanged;
             foreach (var trade in TradeSettings)
             {
                 trade.PropertyChanged += tradeSetting_PropertyChanged;
@@ -692,11 +699,19 @@ namespace QuaraTro.UI.ViewModels
 
                         TradeSettingSets.Add(addMe);
                     }
-                }
 
-                var _ = MessageBox.Show(
-                    @"Settings have been imported. Any duplicate trade setting sets have been renamed.", @"Success!",
-                    MessageBoxButton.OK, MessageBoxImage.Asterisk, MessageBoxResult.Yes);
+                    // With no set loaded, as after an empty database, the best match among the
+                    // imported sets is loaded and the screen unlocked.
+                    if (TradeSettings == null)
+                    {
+                        GetInitialTradeSettingsSet();
+                        LockUI = TradeSettings == null;
+                    }
+
+                    var _ = MessageBox.Show(
+                        @"Settings have been imported. Any duplicate trade setting sets have been renamed.", @"Success!",
+                        MessageBoxButton.OK, MessageBoxImage.Asterisk, MessageBoxResult.Yes);
+                }
             }
             catch (Exception e)
             {
@@ -728,10 +743,10 @@ namespace QuaraTro.UI.ViewModels
                     }
 
                     File.WriteAllText(saveFiledialog.FileName, settingsToJson);
-                }
 
-                var _ = MessageBox.Show(@"Settings Exported Successfully", @"Export Successful",
-                    MessageBoxButton.OK, MessageBoxImage.Asterisk, MessageBoxResult.Yes);
+                    var _ = MessageBox.Show(@"Settings Exported Successfully", @"Export Successful",
+                        MessageBoxButton.OK, MessageBoxImage.Asterisk, MessageBoxResult.Yes);
+                }
             }
             catch (Exception e)
             {
