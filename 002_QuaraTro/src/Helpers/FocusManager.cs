@@ -1,7 +1,5 @@
 using System;
 using System.Linq.Expressions;
-using System.Security.Cryptography;
-using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -132,26 +130,6 @@ namespace QuaraTro.Helpers
 			}
 
 			return result;
-		}
-	}
-	
-	public static class Hashing
-	{
-		public static string GetHash(string input)
-		{
-			using (var md5 = MD5.Create())
-			{
-				// ASCII encoding turns non-ASCII characters into '?', so inputs differing only in
-				// those characters hash the same. The result is 32 uppercase hex characters.
-				var bytes = ASCIIEncoding.ASCII.GetBytes(input);
-				var output = md5.ComputeHash(bytes);
-				var sb = new StringBuilder();
-				foreach (var item in output)
-				{
-					sb.Append(item.ToString("X2"));
-				}
-				return sb.ToString();
-			}
 		}
 	}
 }
