@@ -39,7 +39,7 @@ namespace QuaraTro.EventHandlers
         /// System.Timers.Timer raises this on a thread-pool thread, so it only touches the database
         /// and never the Revit document.
         /// </summary>
-        private void heart_Beat(object sender, EventArgs e)
+        private void heartbeat_Elapsed(object sender, EventArgs e)
         {
             
             using (var db = AppBar.HeartbeatDbFactory.Open())
@@ -81,7 +81,7 @@ namespace QuaraTro.EventHandlers
 
             // A fresh timer on each run, so the Elapsed handler is never attached twice.
             _heartbeat = new Timer(500);
-            _heartbeat.Elapsed += heart_Beat;
+            _heartbeat.Elapsed += heartbeat_Elapsed;
 
 
             try
@@ -99,7 +99,7 @@ namespace QuaraTro.EventHandlers
                         ProjectSetupStarted = true
                     };
                     // Save fills heartbeat.Id. HeartbeatId must be set before the timer starts,
-                    // because heart_Beat loads the row by that id.
+                    // because heartbeat_Elapsed loads the row by that id.
                     db.Save(heartbeat);
                     HeartbeatId = heartbeat.Id;
                 }

@@ -28,8 +28,8 @@ namespace QuaraTro.EventHandlers
 
         private void RefreshDockablePanel()
         {
-            DockablePaneId dockQAB = DockablePanes.BuiltInDockablePanes.ProjectBrowser;
-            var dock = new DockablePane(dockQAB);
+            DockablePaneId projectBrowserId = DockablePanes.BuiltInDockablePanes.ProjectBrowser;
+            var dock = new DockablePane(projectBrowserId);
             dock.Show();
         }
 

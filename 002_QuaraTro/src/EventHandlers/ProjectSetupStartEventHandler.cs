@@ -40,7 +40,7 @@ namespace QuaraTro.EventHandlers
         /// Runs on a thread-pool thread and touches only the heartbeat database. Stopping the timer
         /// is how a cancel reaches CheckCancel.
         /// </summary>
-        private void heart_Beat(object sender, EventArgs e)
+        private void heartbeat_Elapsed(object sender, EventArgs e)
         {
             using (var db = AppBar.HeartbeatDbFactory.Open())
             {
@@ -78,7 +78,7 @@ namespace QuaraTro.EventHandlers
         {
 
             _heartbeat = new Timer(500);
-            _heartbeat.Elapsed += heart_Beat;
+            _heartbeat.Elapsed += heartbeat_Elapsed;
 
 
             try
@@ -96,7 +96,7 @@ namespace QuaraTro.EventHandlers
                         ProjectSetupStarted = true
                     };
                     // Save assigns heartbeat.Id. It is stored before the timer starts, because
-                    // heart_Beat loads by it.
+                    // heartbeat_Elapsed loads by it.
                     db.Save(heartbeat);
                     HeartbeatId = heartbeat.Id;
                 }

@@ -902,8 +902,8 @@ namespace QuaraTro.Models
 
             // Every template parameter is marked as non-controlled, so the template controls none
             // of the view settings.
-            var nonConParamms = newViewPlan.GetTemplateParameterIds();
-            newViewPlan.SetNonControlledTemplateParameterIds(nonConParamms);
+            var templateParameterIds = newViewPlan.GetTemplateParameterIds();
+            newViewPlan.SetNonControlledTemplateParameterIds(templateParameterIds);
 
             return newViewPlan;
         }
@@ -955,8 +955,8 @@ namespace QuaraTro.Models
             var newViewPlanTemplate = TargetDoc.GetElement(actualTemplateId) as ViewPlan;
             newViewPlanTemplate.Name = "GaltaTo ViewPlan Template";
 
-            var nonConParamms = newViewPlanTemplate.GetTemplateParameterIds();
-            newViewPlanTemplate.SetNonControlledTemplateParameterIds(nonConParamms);
+            var templateParameterIds = newViewPlanTemplate.GetTemplateParameterIds();
+            newViewPlanTemplate.SetNonControlledTemplateParameterIds(templateParameterIds);
 
             return newViewPlanTemplate;
         }

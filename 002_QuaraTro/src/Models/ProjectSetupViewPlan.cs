@@ -48,8 +48,8 @@ namespace QuaraTro.Models
             LevelMap levelMap;
             try
             {
-                LevelMap levelMapRoomSeparation = ProjectSetupStartEventHandler.ProjectSetupInstance.LevelMaps.First(x => x.SourceLevelId == sourceViewPlan.LevelId);
-                return new ElementId(levelMapRoomSeparation.TargetLevelId);
+                levelMap = ProjectSetupStartEventHandler.ProjectSetupInstance.LevelMaps.First(x => x.SourceLevelId == sourceViewPlan.LevelId);
+                return new ElementId(levelMap.TargetLevelId);
             }
             catch (Exception)
             {
@@ -200,7 +200,7 @@ namespace QuaraTro.Models
             else
             {
                 bool labelPlacementPerfect = false;
-                int labelPlacementInt = 0;
+                int labelPlacementPass = 0;
                 XYZ maxAdjustment = new XYZ();
                 XYZ minAdjustment = new XYZ();
                 XYZ viewportNudge = new XYZ();
@@ -210,7 +210,7 @@ namespace QuaraTro.Models
                 // the label matches.
                 do
                 {
-                    labelPlacementInt += 1;
+                    labelPlacementPass += 1;
                     //Set a temp crop that will allow the viewport to be placed
                     BoundingBoxXYZ tempCropBox = sourceViewPlan.GetTempCropBoxForViewportLabelPlacement(maxAdjustment, minAdjustment, viewportNudge);
                     newViewPlan.CropBox = tempCropBox;
@@ -224,7 +224,7 @@ namespace QuaraTro.Models
                         newViewPlan.CropBoxActive = true;
 
                         // Rotate crop box if it's not already aligned with cardinal directions
-                        if (!directionVector.IsAlmostEqualTo(new XYZ(1, 0, 0)) && labelPlacementInt == 1)
+                        if (!directionVector.IsAlmostEqualTo(new XYZ(1, 0, 0)) && labelPlacementPass == 1)
                         {
                             // Calculate the center of the crop box
                             XYZ centerPoint = 0.5 * (newViewPlan.CropBox.Max + newViewPlan.CropBox.Min);
@@ -262,7 +262,7 @@ namespace QuaraTro.Models
                     // Calculate the nudge vector for viewport positioning
                     viewportNudge = GetViewportNudge(newViewport, newViewPlan, sourceViewPlan, sourceViewPlan.SheetShift);
                     //At this time due to a lack of results, check to see if a label may be nudged to force success
-                    if (LabelPlacementPerfect(sourceViewPlan, newViewport) == false && labelPlacementInt < 2)
+                    if (LabelPlacementPerfect(sourceViewPlan, newViewport) == false && labelPlacementPass < 2)
                     {
                         //Calculate the largest adjustments that can be made and still get the label to be the same size
                         (maxAdjustment, minAdjustment) = GetLabelOutlineAdjustments(sourceViewPlan, newViewport);
@@ -278,7 +278,7 @@ namespace QuaraTro.Models
                     {
                         labelPlacementPerfect = true;
                     }
-                } while (labelPlacementPerfect == false && labelPlacementInt < 2); // At this time I am only giving this a second chance
+                } while (labelPlacementPerfect == false && labelPlacementPass < 2); // At this time I am only giving this a second chance
             }
             
 
@@ -524,7 +524,7 @@ namespace QuaraTro.Models
 
         private XYZ GetViewportNudge(Viewport viewport, ViewPlan view, SourceViewPlan sourceViewPlan, XYZ sheetShift)
         {
-            (var translationVector, var translationAngle) = sourceViewPlan.GetTranslationVector();
+            (var translationVector, _) = sourceViewPlan.GetTranslationVector();
             double scale = Convert.ToDouble(view.Scale);
             XYZ newViewportOutlineMaxPoint = viewport.GetBoxOutline().MaximumPoint;
             XYZ newViewportOutlineMinPoint = viewport.GetBoxOutline().MinimumPoint;

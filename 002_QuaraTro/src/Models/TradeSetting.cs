@@ -19,7 +19,7 @@ namespace QuaraTro.Models
         private bool _floorPlan;
         private bool _reflectedCeilingPlan;
         private bool _structuralPlan;
-        private bool _hideReflectedReflectedCeilingPlanViewTitle;
+        private bool _hideReflectedCeilingPlanViewTitle;
         private bool _hideFloorPlanViewTitle;
         private bool _hideStructuralPlanViewTitle;
         private string _discipline;
@@ -155,11 +155,11 @@ namespace QuaraTro.Models
 
         public bool HideReflectedCeilingPlanViewTitle
         {
-            get => _hideReflectedReflectedCeilingPlanViewTitle;
+            get => _hideReflectedCeilingPlanViewTitle;
             set
             {
-                if (value == _hideReflectedReflectedCeilingPlanViewTitle) return;
-                _hideReflectedReflectedCeilingPlanViewTitle = value;
+                if (value == _hideReflectedCeilingPlanViewTitle) return;
+                _hideReflectedCeilingPlanViewTitle = value;
                 OnPropertyChanged(nameof(HideReflectedCeilingPlanViewTitle));
             }
         }

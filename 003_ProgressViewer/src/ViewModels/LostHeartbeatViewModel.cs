@@ -21,10 +21,10 @@ namespace ProgressViewer.ViewModels
         {
             _eventAggregator = eventAggregator;
 
-            string assemblyFolderPath = Assembly.GetExecutingAssembly().Location;
+            string assemblyLocation = Assembly.GetExecutingAssembly().Location;
 
             // Resource images load from the executable's folder and must be deployed there.
-            AssemblyPath = Path.GetDirectoryName(assemblyFolderPath);
+            AssemblyPath = Path.GetDirectoryName(assemblyLocation);
             Logo = new BitmapImage(new Uri(AssemblyPath + $"/Resources/logo_white.png"));
             BackgroundImage = new BitmapImage(new Uri(AssemblyPath + $"/Resources/05.png"));
         }

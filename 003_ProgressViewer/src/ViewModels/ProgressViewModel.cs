@@ -31,7 +31,7 @@ namespace ProgressViewer.ViewModels
         /// <summary>
         /// Every query and update filters on this id.
         /// </summary>
-        private readonly string _psiId;
+        private readonly string _projectSetupInstanceId;
         private string _currentItem;
         private string _phoneNumber;
         private string _elapsedMinutes;
@@ -95,11 +95,11 @@ namespace ProgressViewer.ViewModels
         public ProgressViewModel(IEventAggregator eventAggregator, string projectSetupInstanceId)
         {
             _eventAggregator = eventAggregator;
-            _psiId = projectSetupInstanceId;
+            _projectSetupInstanceId = projectSetupInstanceId;
 
-            string assemblyFolderPath = Assembly.GetExecutingAssembly().Location;
+            string assemblyLocation = Assembly.GetExecutingAssembly().Location;
 
-            AssemblyPath = Path.GetDirectoryName(assemblyFolderPath);
+            AssemblyPath = Path.GetDirectoryName(assemblyLocation);
             Logo = new BitmapImage(new Uri(AssemblyPath + $"/Resources/logo_white.png"));
             BackgroundImage = new BitmapImage(new Uri(AssemblyPath + $"/Resources/05.png"));
 
@@ -221,7 +221,7 @@ namespace ProgressViewer.ViewModels
             {
                 // First throws if no row has this id, so the row must exist before this view
                 // starts.
-                heartbeat = db.Select<Heartbeat>().First(x => x.ProjectSetupInstanceId == _psiId);
+                heartbeat = db.Select<Heartbeat>().First(x => x.ProjectSetupInstanceId == _projectSetupInstanceId);
             }
             // Neither branch returns. The rest of the tick still runs on the same row.
             if (heartbeat.CancelEventReceived)
@@ -288,7 +288,7 @@ namespace ProgressViewer.ViewModels
             {
                 // Writes only the CancelEventSent column of this instance's row.
                 db.UpdateOnly(() => new Heartbeat { CancelEventSent = true },
-                    where: h => h.ProjectSetupInstanceId == _psiId);
+                    where: h => h.ProjectSetupInstanceId == _projectSetupInstanceId);
             }
             // Hidden keeps the button's layout space, unlike Collapsed.
             CancelVisibility = Visibility.Hidden;

@@ -132,30 +132,30 @@ namespace QuaraTro.UI.ViewModels
                 TryCloseAsync(null);
             }
 
-            // The message must look like "Run.<trade>" because the text after the first dot is
-            // used as the trade name.
+            // The message must look like "Run.<setup instance id>" because the text after the first
+            // dot is used as the setup instance id.
             if (message.StartsWith("Run"))
             {
-                // Raise the Revit event first. Then start the progress viewer with the trade name
-                // and heartbeat database path as quoted arguments, and close the shell.
+                // Raise the Revit event first. Then start the progress viewer with the setup instance
+                // id and heartbeat database path as quoted arguments, and close the shell.
                 ProjectSetup.ExternalEvent.Raise();
-                var tradeName = message.Split('.')[1];
+                var projectSetupInstanceId = message.Split('.')[1];
                 var progressViewerProcess = new System.Diagnostics.Process();
                 progressViewerProcess.StartInfo.FileName = AppBar.ProgressViewerPath;
-                progressViewerProcess.StartInfo.Arguments = $"\"{tradeName}\" \"{AppBar.HeartbeatDbPath}\"";
+                progressViewerProcess.StartInfo.Arguments = $"\"{projectSetupInstanceId}\" \"{AppBar.HeartbeatDbPath}\"";
                 progressViewerProcess.Start();
                 progressViewerProcess.Dispose();
                 TryCloseAsync(null);
             }
 
-            // The same rule applies here: the message must look like "Copy.<trade>".
+            // The same rule applies here: the message must look like "Copy.<setup instance id>".
             if (message.StartsWith("Copy"))
             {
                 CopyFromLinkedModel.ExternalEvent.Raise();
-                var tradeName = message.Split('.')[1];
+                var projectSetupInstanceId = message.Split('.')[1];
                 var progressViewerProcess = new System.Diagnostics.Process();
                 progressViewerProcess.StartInfo.FileName = AppBar.ProgressViewerPath;
-                progressViewerProcess.StartInfo.Arguments = $"\"{tradeName}\" \"{AppBar.HeartbeatDbPath}\"";
+                progressViewerProcess.StartInfo.Arguments = $"\"{projectSetupInstanceId}\" \"{AppBar.HeartbeatDbPath}\"";
                 progressViewerProcess.Start();
                 progressViewerProcess.Dispose();
                 TryCloseAsync(null);
