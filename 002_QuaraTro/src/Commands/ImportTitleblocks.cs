@@ -43,7 +43,7 @@ namespace QuaraTro.Commands
                     // EditFamily throws InvalidOperationException for families that cannot be
                     // edited. The catch skips those families and continues with the rest.
                     Document famDoc = sourceDoc.EditFamily(family);
-                    Family copiedFamily = famDoc.LoadFamily(targetDoc, new FamilyLoadOptions());
+                    famDoc.LoadFamily(targetDoc, new FamilyLoadOptions());
                     famDoc.Close(false);
                 }
                 catch (InvalidOperationException e)

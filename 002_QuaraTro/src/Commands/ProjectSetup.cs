@@ -22,11 +22,9 @@ namespace QuaraTro.Commands
     public Result Execute(ExternalCommandData revit, ref string message, ElementSet elements)
     {
 
-      var uidoc = revit.Application.ActiveUIDocument;
-      var doc = uidoc.Document;
       // Stored statically and replaced on every run, so it always holds the document that was
       // active at the last launch.
-      Doc = doc;
+      Doc = revit.Application.ActiveUIDocument.Document;
 
       AppBar.RevitCaller = "ProjectSetup";
 

@@ -22,9 +22,7 @@ namespace QuaraTro.Commands
       // Set before anything else, so the tag identifies this command while the window is opened.
       AppBar.RevitCaller = "Refactor";
 
-      var doc = commandData.Application.ActiveUIDocument.Document;
-
-      Doc = doc;
+      Doc = commandData.Application.ActiveUIDocument.Document;
 
       var handler = new FindReplaceEventHandler();
       // A new event is created on each run, and the static field keeps only the latest one.

@@ -35,10 +35,9 @@ namespace QuaraTro.EventHandlers
 
         private void RunFindReplace(Document doc)
         {
-            var RefactorList = AppBar.RefactorStack;
             // One transaction per item, so a rejected name rolls back only that item and the rest
             // still apply.
-            foreach (var r in RefactorList)
+            foreach (var r in AppBar.RefactorStack)
             {
                 ElementId itemId = new ElementId(r.ElementId);
                 // A sheet or view deleted since the preview is skipped.

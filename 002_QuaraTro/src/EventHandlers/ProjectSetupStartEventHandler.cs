@@ -44,7 +44,7 @@ namespace QuaraTro.EventHandlers
         {
             using (var db = AppBar.HeartbeatDbFactory.Open())
             {
-                var count = db.UpdateOnly(() => new Heartbeat {LastHeartbeat = DateTime.Now},
+                db.UpdateOnly(() => new Heartbeat {LastHeartbeat = DateTime.Now},
                     h => h.ProjectSetupInstanceId == ProjectSetupInstance.ProjectSetupInstanceId.ToString());
 
                 var heartbeat = db.LoadSingleById<Heartbeat>(HeartbeatId);

@@ -234,7 +234,7 @@ namespace QuaraTro.Models
                 var newNoTitleFamily = TargetDoc.GetElement(newElementId) as ElementType;
                 newNoTitleFamily.Name = "GaltaTo - No Title";
                 IList<Parameter> titleProperty = newNoTitleFamily.GetParameters("Show Title");
-                if ((titleProperty).Any())
+                if (titleProperty.Any())
                 {
                     var title = titleProperty.First();
                     title.Set(0);
@@ -266,7 +266,7 @@ namespace QuaraTro.Models
                     viewportTitleFamilyMap.SourceFamilyName = sourceTitle.Name;
 
                     IList<Parameter> titleProperty = sourceTitle.GetParameters("Show Title");
-                    if ((titleProperty).Any())
+                    if (titleProperty.Any())
                     {
                         var title = titleProperty.First();
                         viewportTitleFamilyMap.ShowTitle = title.AsInteger();
@@ -312,7 +312,7 @@ namespace QuaraTro.Models
                         x.Name == $"{sourceFamily.Name} (Imported)");
                     viewportTitleFamilyMap.TargetFamilyId = targetHasImported.Id.IntegerValue;
                     IList<Parameter> titleProperty = targetHasImported.GetParameters("Show Title");
-                    if ((titleProperty).Any())
+                    if (titleProperty.Any())
                     {
                         var title = titleProperty.First();
                         viewportTitleFamilyMap.ShowTitle = title.AsInteger();
@@ -347,7 +347,7 @@ namespace QuaraTro.Models
                 duplicatedTitle.Name = $"{duplicatedTitle.Name} (Imported)";
 
                 IList<Parameter> titleProperty1 = duplicatedTitle.GetParameters("Show Title");
-                if ((titleProperty1).Any())
+                if (titleProperty1.Any())
                 {
                     var title = titleProperty1.First();
                     viewportTitleFamilyMap.ShowTitle = title.AsInteger();
@@ -402,7 +402,6 @@ namespace QuaraTro.Models
                 copyPasteOptions.SetDuplicateTypeNamesHandler(new DupeNameHandler());
                 var newElementId = ElementTransformUtils.CopyElements(SourceDoc, idList, TargetDoc, null, copyPasteOptions)
                     .First();
-                var duplicatedViewType = TargetDoc.GetElement(newElementId) as ElementType;
                 viewTypeFamilyMap.TargetFamilyId = newElementId.IntegerValue;
                 ViewTypeFamilyMaps.Add(viewTypeFamilyMap);
             }
@@ -410,8 +409,7 @@ namespace QuaraTro.Models
 
         public void ResetShowTitleProperties()
         {
-            var viewportTitleFamilymaps = ViewportTitleFamilyMaps;
-            foreach (var viewportTitleFamilymap in viewportTitleFamilymaps)
+            foreach (var viewportTitleFamilymap in ViewportTitleFamilyMaps)
             {
                 // Only types whose value was 2 when the maps were built are restored. This relies
                 // on the same ViewportTitleFamilyMaps instance that LoadViewportTitleElementTypes
@@ -420,7 +418,7 @@ namespace QuaraTro.Models
                 {
                     var targetVpTile = TargetDoc.GetElement(new ElementId(viewportTitleFamilymap.TargetFamilyId)) as ElementType;
                     IList<Parameter> titleProperty = targetVpTile.GetParameters("Show Title");
-                    if ((titleProperty).Any())
+                    if (titleProperty.Any())
                     {
                         var title = titleProperty.First();
                         title.Set(2);
@@ -633,7 +631,6 @@ namespace QuaraTro.Models
 
         public void CreateSheets()
         {
-            var doc = TargetDoc;
             foreach (var projectSetupSheet in ProjectSetupSheets)
             {
                 // Saved after each sheet, so the stored state reflects the sheets already created
@@ -648,7 +645,6 @@ namespace QuaraTro.Models
         }
         public void CopyCreateSheets()
         {
-            var doc = TargetDoc;
             foreach (var projectSetupSheet in ProjectSetupSheets)
             {
                 var (title, number) = projectSetupSheet.CopyCreateSheet(TargetDoc);
@@ -933,7 +929,7 @@ namespace QuaraTro.Models
             if (exisitingTemplates.Any())
             {
                 var viewPlan = exisitingTemplates.First();
-                actualTemplateId = (viewPlan.CreateViewTemplate()).Id;
+                actualTemplateId = viewPlan.CreateViewTemplate().Id;
             }
             else
             {

@@ -456,7 +456,6 @@ namespace QuaraTro.Models
         {
             BeganPlacementAt = DateTime.Now;
             XYZ placementPoint = sourceViewPlan.GetTempViewportCenter(maxAdjustment, minAdjustment);
-            ElementId viewPlanId = newViewPlan.Id;
             ElementId viewSheetId = new ElementId(projectSetupSheet.ViewSheetId);
             ElementId matchingViewportTypeId = GetViewportTypeId(sourceViewPlan, doc, copyFromLinkedModel);
             Viewport newViewport = Viewport.Create(doc, viewSheetId, newViewPlan.Id, placementPoint);
@@ -477,7 +476,6 @@ namespace QuaraTro.Models
         {
             BeganPlacementAt = DateTime.Now;
             XYZ placementPoint = sourceViewPlan.TranslatedCenter();
-            ElementId viewPlanId = newViewPlan.Id;
             ElementId viewSheetId = new ElementId(projectSetupSheet.ViewSheetId);
             ElementId matchingViewportTypeId = GetViewportTypeId(sourceViewPlan, doc, copyFromLinkedModel);
             Viewport newViewport = Viewport.Create(doc, viewSheetId, newViewPlan.Id, placementPoint);
@@ -491,9 +489,6 @@ namespace QuaraTro.Models
 
         private bool LabelPlacementPerfect(SourceViewPlan sourceViewPlan, Viewport newViewport)
         {
-            SourceViewPlan svp = sourceViewPlan;
-            Viewport vp = newViewport;
-
             Outline newViewportOutline = newViewport.GetLabelOutline();
             // The recorded outline is shifted by SheetShift into target sheet coordinates before
             // comparing.

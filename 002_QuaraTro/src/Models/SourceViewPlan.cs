@@ -105,12 +105,11 @@ namespace QuaraTro.Models
         public BoundingBoxXYZ GetTempCropBoxForViewportLabelPlacement(XYZ maxAdjustment, XYZ minAdjustment, XYZ viewportNudge)
         {
             ( XYZ translationVector, double convertedScale) = GetTranslationVector();
-            XYZ transformOriginForTranslation = new XYZ();
             XYZ sheetShiftOffset = SheetShift * convertedScale;
             double labelOutlineHeightScaled = (ViewportLabelOutlineMax.Y - ViewportLabelOutlineMin.Y) * convertedScale;
             double labelOutlineWidthScaled = (ViewportLabelOutlineMax.X - ViewportLabelOutlineMin.X) * convertedScale;
-            XYZ translatedMax = (ViewportLabelOutlineMax * convertedScale) - translationVector + (maxAdjustment * convertedScale) + viewportNudge - sheetShiftOffset - transformOriginForTranslation;
-            XYZ translatedMin = (ViewportLabelOutlineMin * convertedScale) - translationVector + (minAdjustment * convertedScale) + viewportNudge - sheetShiftOffset - transformOriginForTranslation;
+            XYZ translatedMax = (ViewportLabelOutlineMax * convertedScale) - translationVector + (maxAdjustment * convertedScale) + viewportNudge - sheetShiftOffset;
+            XYZ translatedMin = (ViewportLabelOutlineMin * convertedScale) - translationVector + (minAdjustment * convertedScale) + viewportNudge - sheetShiftOffset;
             XYZ tempMax = new XYZ(translatedMax.X + (labelOutlineWidthScaled / 2.0), translatedMax.Y + labelOutlineHeightScaled, translatedMax.Z);
             XYZ tempMin = new XYZ(translatedMin.X - (labelOutlineWidthScaled / 2.0), translatedMax.Y, translatedMin.Z);
             BoundingBoxXYZ tempCropBox = new BoundingBoxXYZ();

@@ -165,7 +165,7 @@ namespace QuaraTro.Models
                 if (sourceDoc.PathName != targetDoc.PathName)
                 {
                     Document famDoc = sourceDoc.EditFamily(family);
-                    Family loadedFam = famDoc.LoadFamily(targetDoc, new Helpers.FamilyLoadOptions());
+                    famDoc.LoadFamily(targetDoc, new Helpers.FamilyLoadOptions());
                     famDoc.Close(false);
                 }
             }

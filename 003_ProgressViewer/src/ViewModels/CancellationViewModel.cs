@@ -23,11 +23,9 @@ namespace ProgressViewer.ViewModels
         {
             _eventAggregator = eventAggregator;
 
-            string assemblyLocation = Assembly.GetExecutingAssembly().Location;
-
             // Images are read from a Resources folder beside the executable, so those files must
             // ship with it.
-            AssemblyPath = Path.GetDirectoryName(assemblyLocation);
+            AssemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             Logo = new BitmapImage(new Uri(AssemblyPath + $"/Resources/logo_white.png"));
             BackgroundImage = new BitmapImage(new Uri(AssemblyPath + $"/Resources/05.png"));
         }

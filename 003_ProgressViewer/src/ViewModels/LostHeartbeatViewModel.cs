@@ -21,10 +21,8 @@ namespace ProgressViewer.ViewModels
         {
             _eventAggregator = eventAggregator;
 
-            string assemblyLocation = Assembly.GetExecutingAssembly().Location;
-
             // Resource images load from the executable's folder and must be deployed there.
-            AssemblyPath = Path.GetDirectoryName(assemblyLocation);
+            AssemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             Logo = new BitmapImage(new Uri(AssemblyPath + $"/Resources/logo_white.png"));
             BackgroundImage = new BitmapImage(new Uri(AssemblyPath + $"/Resources/05.png"));
         }

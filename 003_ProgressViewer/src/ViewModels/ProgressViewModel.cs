@@ -97,9 +97,7 @@ namespace ProgressViewer.ViewModels
             _eventAggregator = eventAggregator;
             _projectSetupInstanceId = projectSetupInstanceId;
 
-            string assemblyLocation = Assembly.GetExecutingAssembly().Location;
-
-            AssemblyPath = Path.GetDirectoryName(assemblyLocation);
+            AssemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             Logo = new BitmapImage(new Uri(AssemblyPath + $"/Resources/logo_white.png"));
             BackgroundImage = new BitmapImage(new Uri(AssemblyPath + $"/Resources/05.png"));
 
@@ -185,7 +183,7 @@ namespace ProgressViewer.ViewModels
             // A rejected request or an unreachable service sends nothing and shows no notice.
             try
             {
-                var message = MessageResource.Create(
+                MessageResource.Create(
                     from: from,
                     to: new Twilio.Types.PhoneNumber(CleanedPhoneNumber),
                     body: messageBody);

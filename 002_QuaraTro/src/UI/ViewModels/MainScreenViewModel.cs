@@ -244,9 +244,8 @@ namespace QuaraTro.UI.ViewModels
             bool linkedModelIsTranslated = false;
             if (!UseCurrentModelValue)
             {
-                // GetTransform is reached through Instance. The origin is compared with Revit's
-                // tolerance rather than exact equality.
-                linkedModelIsTranslated = !((Instance)(SelectedSourceRevitLink)).GetTransform().Origin.IsAlmostEqualTo(XYZ.Zero);
+                // The origin is compared with Revit's tolerance rather than exact equality.
+                linkedModelIsTranslated = !SelectedSourceRevitLink.GetTransform().Origin.IsAlmostEqualTo(XYZ.Zero);
             }
 
             ProjectSetupInstance projectSetupInstance = new ProjectSetupInstance()

@@ -708,14 +708,14 @@ namespace QuaraTro.UI.ViewModels
                         LockUI = TradeSettings == null;
                     }
 
-                    var _ = MessageBox.Show(
+                    MessageBox.Show(
                         @"Settings have been imported. Any duplicate trade setting sets have been renamed.", @"Success!",
                         MessageBoxButton.OK, MessageBoxImage.Asterisk, MessageBoxResult.Yes);
                 }
             }
             catch (Exception e)
             {
-                var _ = MessageBox.Show(@"Something went wrong importing your settings. Please check file and try again.", @"Import Error",
+                MessageBox.Show(@"Something went wrong importing your settings. Please check file and try again.", @"Import Error",
                     MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.Yes);
             }
         }
@@ -744,13 +744,13 @@ namespace QuaraTro.UI.ViewModels
 
                     File.WriteAllText(saveFiledialog.FileName, settingsToJson);
 
-                    var _ = MessageBox.Show(@"Settings Exported Successfully", @"Export Successful",
+                    MessageBox.Show(@"Settings Exported Successfully", @"Export Successful",
                         MessageBoxButton.OK, MessageBoxImage.Asterisk, MessageBoxResult.Yes);
                 }
             }
             catch (Exception e)
             {
-                var _ = MessageBox.Show(@"Something went wrong exporting your settings. Please try again?", @"EXPORT ERROR",
+                MessageBox.Show(@"Something went wrong exporting your settings. Please try again?", @"EXPORT ERROR",
                     MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.Yes);
             }
         }
