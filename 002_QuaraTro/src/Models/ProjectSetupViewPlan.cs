@@ -148,7 +148,7 @@ namespace QuaraTro.Models
                     newViewPlan.CropBoxActive = true;
 
                     // Rotate crop box if it's not already aligned with cardinal directions
-                    if (!directionVector.IsAlmostEqualTo(new XYZ(1, 0, 0)))
+                    if (!directionVector.IsAlmostEqualTo(XYZ.BasisX))
                     {
                         // Calculate the center of the crop box
                         XYZ centerPoint = 0.5 * (newViewPlan.CropBox.Max + newViewPlan.CropBox.Min);
@@ -224,7 +224,7 @@ namespace QuaraTro.Models
                         newViewPlan.CropBoxActive = true;
 
                         // Rotate crop box if it's not already aligned with cardinal directions
-                        if (!directionVector.IsAlmostEqualTo(new XYZ(1, 0, 0)) && labelPlacementPass == 1)
+                        if (!directionVector.IsAlmostEqualTo(XYZ.BasisX) && labelPlacementPass == 1)
                         {
                             // Calculate the center of the crop box
                             XYZ centerPoint = 0.5 * (newViewPlan.CropBox.Max + newViewPlan.CropBox.Min);
@@ -310,7 +310,7 @@ namespace QuaraTro.Models
                     {
                         // An invalid element id clears any template the view type assigned, so the
                         // view is left without a template rather than with a default one.
-                        p.Set(new ElementId(-1));
+                        p.Set(ElementId.InvalidElementId);
                     }
                 }
             }
@@ -332,7 +332,7 @@ namespace QuaraTro.Models
                     IList<Parameter> viewTemplateParameter = newViewPlan.GetParameters("View Template");
                     foreach (Parameter p in viewTemplateParameter)
                     {
-                        p.Set(new ElementId(-1));
+                        p.Set(ElementId.InvalidElementId);
                     }
                 }
             }
@@ -353,7 +353,7 @@ namespace QuaraTro.Models
                     IList<Parameter> viewTemplateParameter = newViewPlan.GetParameters("View Template");
                     foreach (Parameter p in viewTemplateParameter)
                     {
-                        p.Set(new ElementId(-1));
+                        p.Set(ElementId.InvalidElementId);
                     }
                 }
             }

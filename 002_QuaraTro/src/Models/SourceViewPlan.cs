@@ -161,11 +161,9 @@ namespace QuaraTro.Models
         /// </summary>
         public double GetViewRotation()
         {
-            XYZ CROP_DIRECTION_X = new Autodesk.Revit.DB.XYZ(1, 0, 0);
-
             XYZ viewportDirection = RightDirection;
 
-            double rotation = viewportDirection.AngleTo(CROP_DIRECTION_X);
+            double rotation = viewportDirection.AngleTo(XYZ.BasisX);
             if (viewportDirection.Y < 0.0)
             {
                 rotation = (Math.PI * 2) - rotation;

@@ -64,11 +64,11 @@ namespace QuaraTro.Models
                     OutlineMin = viewPlan.Outline.Min,
                     CropBoxMax = viewPlan.CropBox.Max,
                     CropBoxMin = viewPlan.CropBox.Min,
-                    SheetShift = new XYZ(0.0, 0.0, 0.0),
+                    SheetShift = XYZ.Zero,
                     TransformOrigin = viewPlan.CropBox.Transform.Origin,
                     CropShapeLines = new List<SourceCropShapeCurveLine>(),
                     CorrectForShiftedDoc = false,
-                    IsRotated = !(viewPlan.RightDirection.IsAlmostEqualTo(new XYZ(1,0,0))),
+                    IsRotated = !(viewPlan.RightDirection.IsAlmostEqualTo(XYZ.BasisX)),
                     ViewType = viewPlan.ViewType,
                     ViewTypeFamilyId = viewPlan.GetTypeId().IntegerValue,
                 };
